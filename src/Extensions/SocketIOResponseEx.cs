@@ -1,4 +1,3 @@
-using SocketIO.Core;
 using SocketIOClient;
 using System.Net.Sockets;
 using System.Text.Json;

@@ -1,4 +1,3 @@
-using SocketIOClient.Transport.WebSockets;
 using System.Net.Sockets;
 using FenvaTia.NET.Events;
 using FenvaTia.NET.Models.Game;

@@ -153,6 +153,8 @@ namespace FenvaTia.NET.Services
             RegisteredCommands.Add("hpg_mission_send_propose_command", HPGConnection.DBG_Mission_Send_Propose_Command);
             RegisteredCommands.Add("hpg_mission_get_accident_location", HPGConnection.DBG_Mission_Get_Accident_Location);
             RegisteredCommands.Add("hpg_mission_send_dispatch", HPGConnection.DBG_Mission_Send_Dispatch);
+            RegisteredCommands.Add("dms_decimal_to_long_dms", FenvaTia.NET.Utils.DMSConvert.DBG_Decimal_To_Long_DMS);
+            RegisteredCommands.Add("dms_decimal_to_short_dms", FenvaTia.NET.Utils.DMSConvert.DBG_Decimal_To_Short_DMS);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using FenvaTia.NET.ViewModels;
-using MessageBox = HandyControl.Controls.MessageBox;
 
 namespace FenvaTia.NET.Services
 {

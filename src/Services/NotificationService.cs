@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using FenvaTia.NET.ViewModels;
-using MessageBox = FenvaTia.NET.View.Windows.MessageBox;
 
 namespace FenvaTia.NET.Services
 {

@@ -1,4 +1,4 @@
-using FenvaTia.NET.Models.DTO.DispatchApi.Mission.Partial;
+using static FenvaTia.NET.Models.DTO.DispatchApi.Mission.Partial;
 
 namespace FenvaTia.NET.Models.DTO;
 

@@ -7,6 +7,8 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using FenvaTia.NET.Models.DTO;
 using FenvaTia.NET.Services;
+using ErrorMessage = FenvaTia.NET.Events.Socket.ErrorMessageEventData;
+using Mission = FenvaTia.NET.Models.DTO.DispatchApi.Mission;
 
 namespace FenvaTia.NET.Models.Game
 {
@@ -221,13 +223,13 @@ namespace FenvaTia.NET.Models.Game
             // the mission's validated location. Any other case triggers a fresh proposal first.
             // After an amended proposal the stored location is the add-on's, so an exact match
             // needs the mission to carry those same coordinates.
-            if (CurrentProposal is null || !CurrentProposal.Completed || CurrentProposal.Location.Latitude != mission.LocationValidation.Result.Location.Latitude || CurrentProposal.Location.Longitude != mission.LocationValidation.Result.Location.Longitude)
+            if (CurrentProposal is null || !CurrentProposal.Completed || CurrentProposal.Location.Latitude != mission.HPGScenarioData.Latitude || CurrentProposal.Location.Longitude != mission.HPGScenarioData.Longitude)
             {
                 Log.Warning("Mission {@mission} location does not match proposal {@proposal}", mission, CurrentProposal);
                 var proposal = new HPGMissionProposal
                 {
-                    MissionType = mission.HPGMissionData.MissionType,
-                    Location = mission.LocationValidation.Result.Location,
+                    MissionType = mission.HPGScenarioData.MissionType,
+                    Location = new Location { Latitude = mission.HPGScenarioData.Latitude, Longitude = mission.HPGScenarioData.Longitude },
                     QueryRange = 10 // short range for location that's nearby already
                 };
                 // No callback is passed. Success is judged from CurrentProposal afterwards, which

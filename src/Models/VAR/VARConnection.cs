@@ -9,7 +9,8 @@ using FenvaTia.NET.Extensions;
 using FenvaTia.NET.Models.DTO;
 using FenvaTia.NET.Models.Game;
 using FenvaTia.NET.Services;
-using XPlaneConnector.DataRefs;
+using ErrorMessage = FenvaTia.NET.Events.Socket.ErrorMessageEventData;
+using Mission = FenvaTia.NET.Models.DTO.DispatchApi.Mission;
 using Formatting = System.Xml.Formatting;
 using NotificationService = FenvaTia.NET.Services.NotificationService;
 
