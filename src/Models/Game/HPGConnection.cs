@@ -261,11 +261,12 @@ namespace FenvaTia.NET.Models.Game
         /// <summary>
         /// Runs on every HPG_RX update. VAR_PROPOSE_COMMAND is read back from the add-on: 0 means a
         /// location was found and -1 means none was found. Other values, such as the 1 this client
-        /// writes, mean the request is still pending.
+        /// writes, mean the request is still pending. A completed proposal is left as it is, so later
+        /// updates don't compare the accident location with itself.
         /// </summary>
         private void CheckHPGProposalData()
         {
-            if (CurrentProposal == null || !CurrentProposal.Started)
+            if (CurrentProposal == null || !CurrentProposal.Started || CurrentProposal.Completed)
             {
                 return;
             }
