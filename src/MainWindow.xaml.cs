@@ -46,6 +46,8 @@ public partial class MainWindow : Window
         var mainWindowSrc = HwndSource.FromHwnd(mainWindowPtr)!;
         // The window handle exists only from this point, so the hook cannot be added earlier.
         mainWindowSrc.AddHook(WndProc);
+        // SimConnect posts its messages to this window.
+        MSFSConnection.WindowHandle = mainWindowPtr;
     }
 
     private void Resources_Click(object sender, RoutedEventArgs e)
