@@ -20,6 +20,8 @@ public partial class MainWindow : Window
         // Rendering fires every frame, so hotkeys are polled once per frame.
         System.Windows.Media.CompositionTarget.Rendering += new EventHandler(vm.CheckHotkeys);
         WindowChrome.SetWindowChrome(this, new WindowChrome());           
+        // Initialises the notifications and shows the welcome notification.
+        Loaded += (_, _) => vm.WindowLoadedCommand.Execute(null);
     }
 
     private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref Boolean handled)
