@@ -5,7 +5,7 @@ namespace FenvaTia.NET.Views;
 public partial class DashboardView : UserControl
 {
     /// <summary>
-    /// The view holds no logic; its markup is an empty grid.
+    /// The view holds no logic; its markup binds DashboardViewModel.
     /// </summary>
     public DashboardView()
     {
