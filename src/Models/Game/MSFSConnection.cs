@@ -118,10 +118,8 @@ namespace FenvaTia.NET.Models.Game
 
         private void SimConnect_OnRecvSimobjectData(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA data)
         {
+            // The only other request is the aircraft's.
             if (HPGConnection.ReceiveSimConnectData(data.dwRequestID, data.dwData[0]))
-                return;
-
-            if (data.dwRequestID != (uint)DATA_REQUESTS.REQUEST_AIRCRAFT)
                 return;
 
             AircraftData aircraft = (AircraftData)data.dwData[0];
