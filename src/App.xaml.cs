@@ -127,9 +127,9 @@ namespace FenvaTia.NET
 
             // Ensure launcher is available in data dir
             Log.Information("Copying launcher to {dataDir}", DataDirectory);
-            // The source path is relative, so it resolves against the current working directory.
+            // The source is taken from the client's own folder, whatever the working directory.
             // Overwriting refreshes the copy on every start.
-            File.Copy("FenvaTia.Launcher.exe", Path.Combine(DataDirectory, "FenvaTia.Launcher.exe"), true);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "FenvaTia.Launcher.exe"), Path.Combine(DataDirectory, "FenvaTia.Launcher.exe"), true);
 
             // Initialize static config class
             Config.Load(regKey);
