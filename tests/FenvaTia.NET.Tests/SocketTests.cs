@@ -57,5 +57,19 @@ public class SocketTests
         Assert.Equal(3, payload.MissionId);
         Assert.Equal("u-1", payload.UserId);
         Assert.True(payload.AlertIfValid);
+
+        // An event without arguments runs the handlers of both kinds with no payload.
+        TaskCompletionSource<ErrorMessageEventData?> error = new();
+        Socket.RegisterEvent(handlers, SocketEvents.ERROR_MESSAGE, data =>
+        {
+            error.SetResult(data);
+            return Task.CompletedTask;
+        }, new JsonSerializerOptions());
+        received = new();
+        foreach (IEventHandler handler in handlers)
+            handler.Invoke(socket, new SocketIOResponse(new List<JsonElement>(), socket));
+
+        Assert.Null(await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Null(await error.Task.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }

@@ -109,9 +109,9 @@ record EventHandler<TParam> : EventHandler
       {
         TParam[]? parsedPayload;
         // With custom options the whole response text is parsed as a JSON array, e.g.
-        // [{"missionId":3}] yields one element. An empty array makes index 0 throw.
+        // [{"missionId":3}] yields one element. An empty array gives no payload.
         parsedPayload = JsonSerializer.Deserialize<TParam[]>(res.ToString(), serializer);
-        data = parsedPayload is null ? default : parsedPayload[0];
+        data = parsedPayload is null or [] ? default : parsedPayload[0];
       }
       else
       {
@@ -163,7 +163,7 @@ record EventHandler<TParam, TResult> : EventHandler<TParam>
       {
         TParam[]? parsedPayload;
         parsedPayload = JsonSerializer.Deserialize<TParam[]>(res.ToString(), serializer);
-        data = parsedPayload is null ? default : parsedPayload[0];
+        data = parsedPayload is null or [] ? default : parsedPayload[0];
       }
       else
       {
