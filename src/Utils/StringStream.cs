@@ -24,8 +24,9 @@ namespace FenvaTia.NET.Utils
         {
             int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
+            if (len < 0) throw new EndOfStreamException();
             var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            ioStream.ReadExactly(inBuffer, 0, len);
             return streamEncoding.GetString(inBuffer);
         }
 
@@ -42,7 +43,7 @@ namespace FenvaTia.NET.Utils
             ioStream.Write(outBuffer, 0, len);
             ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
     }
 }
