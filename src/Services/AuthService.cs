@@ -68,6 +68,7 @@ internal class AuthService
         );
 
         OAuthTokenReceived -= handleToken;
+        Config.UnlockEntry(nameof(Config.AccountToken));
 
         return Config.AccountToken;
     }
@@ -125,7 +126,7 @@ internal class AuthService
 
             HttpRequestMessage request = new(HttpMethod.Post, Definitions.OAUTH_EXCHANGE_URI);
 
-            StringContent content = new($"?client_id={Definitions.OAUTH_SERVICE_ID}&client_secret={Definitions.OAUTH_CLIENT_SECRET}&token={Uri.EscapeDataString(code[0])}", Encoding.UTF8, "application/x-www-form-urlencoded");
+            StringContent content = new($"client_id={Definitions.OAUTH_SERVICE_ID}&client_secret={Definitions.OAUTH_CLIENT_SECRET}&token={Uri.EscapeDataString(code[0])}", Encoding.UTF8, "application/x-www-form-urlencoded");
 
             request.Content = content;
 

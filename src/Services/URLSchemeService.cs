@@ -19,7 +19,8 @@ internal class URLSchemeService
     public void Start()
     {
         ListenerTaskCancel = new CancellationTokenSource();
-        ListenerTask = Task.Run(HandleListener, ListenerTaskCancel.Token);
+        CancellationToken token = ListenerTaskCancel.Token;
+        ListenerTask = Task.Run(() => HandleListener(token), token);
     }
 
     public void Stop()
@@ -28,7 +29,7 @@ internal class URLSchemeService
         ListenerTask = null;
     }
 
-    private async Task HandleListener()
+    private async Task HandleListener(CancellationToken token)
     {
         while (true)
         {
@@ -36,7 +37,7 @@ internal class URLSchemeService
 
             try
             {
-                await Pipe.WaitForConnectionAsync();
+                await Pipe.WaitForConnectionAsync(token);
 
                 StringStream ss = new(Pipe);
 
@@ -66,13 +67,17 @@ internal class URLSchemeService
                         break;
                 }
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 break;
             }
             catch (Exception e)
             {
                 Log.Warning(e, "Error handling URL");
+            }
+            finally
+            {
+                Pipe.Dispose();
             }
         }
     }
