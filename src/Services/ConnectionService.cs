@@ -63,6 +63,11 @@ namespace FenvaTia.NET.Services
         /// </summary>
         private static bool DBG_ConnectToGame = true;
 
+        /// <summary>
+        /// <see cref="bool"/> value indicating whether a connect task is still running.
+        /// </summary>
+        private bool Connecting;
+
         #endregion
 
         #region Events
@@ -76,16 +81,16 @@ namespace FenvaTia.NET.Services
 
         #region Connection management
         /// <summary>
-        /// The state is checked before the background task sets it, so two calls made quickly one
-        /// after another can both get past this check.
+        /// A call made while an earlier connect task is still running does nothing.
         /// </summary>
         public void Connect(bool transmitSimData)
         {
             // Prevent double connect.
-            if (ConnectionState) return;
+            if (ConnectionState || Connecting) return;
+            Connecting = true;
 
             // Run connect using a separate task.
-            Task.Run(() => ConnectAsync(transmitSimData));
+            Task.Run(() => ConnectAsync(transmitSimData)).ContinueWith(_ => Connecting = false);
         }
         /// <summary>
         /// If the server connection fails, the method returns early, so the state stays false and

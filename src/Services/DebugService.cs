@@ -103,8 +103,7 @@ namespace FenvaTia.NET.Services
 
             // Spawn console reader.
             ConsoleCancel = new CancellationTokenSource();
-            // The token is passed to ConsoleLoop, but the loop never checks it. Cancelling only
-            // stops the task if it has not started yet.
+            // ConsoleLoop checks the token before each read, so cancelling ends the loop.
             ConsoleReader = Task.Run(() => ConsoleLoop(ConsoleCancel.Token), ConsoleCancel.Token);
 
             // Set state variable.
@@ -233,11 +232,11 @@ namespace FenvaTia.NET.Services
         /// <param name="cancellationToken">A <see cref="CancellationToken"/> carrying stop signal.</param>
         private void ConsoleLoop(CancellationToken cancellationToken)
         {
-            // Only TaskCanceledException ends the loop. Errors thrown by a command are caught
-            // inside and do not stop it.
+            // Cancellation ends the loop. Errors thrown by a command are caught inside and do not
+            // stop it.
             try
             {
-                while (true)
+                while (!cancellationToken.IsCancellationRequested)
                 {
                     // Get command.
                     if (Console.ReadLine() is string input && !string.IsNullOrEmpty(input))

@@ -89,9 +89,19 @@ namespace FenvaTia.NET.Services
         {
             // The queue is left as it is; entries wait until the next Notify call starts a task.
             if (viewModel == null) return;
-            // The dequeue happens outside queueLock, while Notify enqueues under it.
-            while (NotificationQueue.TryDequeue(out var entry))
+            // The dequeue happens under queueLock, as Notify's enqueue does. The task clears itself
+            // there when the queue is empty, so a later Notify starts a new one.
+            while (true)
             {
+                (string title, string content, TimeSpan duration) entry;
+                lock (queueLock)
+                {
+                    if (!NotificationQueue.TryDequeue(out entry))
+                    {
+                        NotifyTask = null;
+                        return;
+                    }
+                }
                 Log.Debug("Displaying notification {title}: {content} for {duration} seconds", entry.title, entry.content, entry.duration.TotalSeconds);
                 viewModel.NotificationTitle = entry.title;
                 viewModel.NotificationContent = entry.content;

@@ -16,7 +16,7 @@ internal class DMSConvert
         char latDir = (lat > 0) ? 'N' : 'S';                  // Determine if latitude is N or S
         lat = Math.Abs(lat);                                  // Convert lat to positive if negative
         double latDeg = Math.Floor(lat);                      // Latitude degree (whole number)
-        double latSec = Math.Floor((lat - latDeg) * 3600.0);  // Latitude seconds by multiplying latitude decimal by 3600 and returning the whole number.
+        double latSec = Math.Round((lat - latDeg) * 3600.0, 2); // Latitude seconds by multiplying latitude decimal by 3600, rounded to two decimals.
         double latMin = Math.Floor(latSec / 60.0);            // convert extra seconds above 60 into full minutes. should result in seconds less than 60 and minutes by themselves
         latSec = Math.Round(latSec - (60.0 * latMin), 2); // Seconds are remainder after truncating seconds extra that are above 60 and converting to minutes
 
@@ -24,7 +24,7 @@ internal class DMSConvert
         char lngDir = (lng > 0) ? 'E' : 'W';                    // Determine if longtitude is E or W
         lng = Math.Abs(lng);                                    // convert to positive if negative
         double lngDeg = Math.Floor(lng);                        // Longitude degree (whole number)
-        double lngSec = Math.Floor((lng - lngDeg) * 3600.0);    // Longitude seconds
+        double lngSec = Math.Round((lng - lngDeg) * 3600.0, 2); // Longitude seconds, rounded to two decimals
         double lngMin = Math.Floor(lngSec / 60.0);              // convert extra seconds above 60 into full minutes
         lngSec = Math.Round(lngSec - (60.0 * lngMin), 2);   // Seconds are remainder after truncating seconds extra
 

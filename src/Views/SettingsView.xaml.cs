@@ -39,13 +39,18 @@ namespace FenvaTia.NET.Views
 
             Log.Verbose("DataContext changed");
 
+            if (e.OldValue is SettingsViewModel oldSettings)
+            {
+                oldSettings.PropertyChanged -= OnVMPropertyChanged;
+            }
+
             if (DataContext is SettingsViewModel settings)
             {
                 Log.Debug("Updating password field from {dataContext}");
                 pwdBox.Password = settings.AccountPassword;
 
-                // Subscribes on every data context change; a previous view model is not
-                // unsubscribed here.
+                // Subscribes on every data context change; the previous view model is
+                // unsubscribed above.
                 settings.PropertyChanged += OnVMPropertyChanged;
             }
 
