@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using FenvaTia.NET.Events.Socket;
 using FenvaTia.NET.Extensions;
@@ -15,6 +16,8 @@ public class SocketTests
     [Fact]
     public void NewMissionPayloadCarriesTheMissionWithItsHPGData()
     {
+        // A culture whose decimal separator is a comma reads the mission string the same way.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         const string packet = """{"mission":{"id":7,"publicId":"M-7","type":"primär","state":"running","hpgSelectedMissionString":"1_2.5","hpgLocationLat":48.25,"hpgLocationLng":11.5,"hpgValidationState":"VALID"}}""";
         SocketIO socket = new("http://localhost");
 
@@ -71,5 +74,15 @@ public class SocketTests
 
         Assert.Null(await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.Null(await error.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public void LocationAndMedicalDataAreRead()
+    {
+        MissionLocation location = JsonSerializer.Deserialize<MissionLocation>("""{"locationType":"road","objectType":"car","objectDescription":"red","crossroad":"A9","radius":250}""");
+        Assert.Equal(("road", "car", "red", "A9", 250.0), (location.LocationType, location.ObjectType, location.ObjectDescription, location.Crossroad, location.SearchRadius));
+
+        MedicalInformation medical = JsonSerializer.Deserialize<MedicalInformation>("""{"category":"trauma","abbreviation":"TR","name":"Fall","injurySummary":"leg","patientName":"Doe","moreInfo":"conscious"}""");
+        Assert.Equal(("trauma", "TR", "Fall", "leg", "Doe", "conscious"), (medical.Category, medical.Abbreviation, medical.Name, medical.InjurySummary, medical.PatientName, medical.AdditionalInformation));
     }
 }

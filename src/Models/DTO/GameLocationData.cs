@@ -10,22 +10,22 @@ namespace FenvaTia.NET.Models.DTO
     public struct MissionLocation
     {
         /// <summary>
-        /// The properties are get-only, so whether System.Text.Json fills them depends on its
-        /// handling of read-only properties on a struct.
+        /// The properties are init-only, so System.Text.Json fills them and nothing changes them
+        /// later.
         /// </summary>
         [JsonPropertyName("locationType")]
-        public string LocationType { get; }
+        public string LocationType { get; init; }
         [JsonPropertyName("objectType")]
-        public string ObjectType { get; }
+        public string ObjectType { get; init; }
         [JsonPropertyName("objectDescription")]
-        public string ObjectDescription { get; }
+        public string ObjectDescription { get; init; }
         [JsonPropertyName("crossroad")]
-        public string Crossroad { get; }
+        public string Crossroad { get; init; }
         /// <summary>
         /// Nullable, so a missing or null radius stays distinct from a radius of zero.
         /// </summary>
         [JsonPropertyName("radius")]
-        public double? SearchRadius { get; }
+        public double? SearchRadius { get; init; }
     }
 
     /// <summary>
@@ -35,19 +35,19 @@ namespace FenvaTia.NET.Models.DTO
     public struct MedicalInformation
     {
         /// <summary>
-        /// Same get-only pattern as MissionLocation, so deserialization depends on the same rule.
+        /// Same init-only pattern as MissionLocation.
         /// </summary>
         [JsonPropertyName("category")]
-        public string Category { get; }
+        public string Category { get; init; }
         [JsonPropertyName("abbreviation")]
-        public string Abbreviation { get; }
+        public string Abbreviation { get; init; }
         [JsonPropertyName("name")]
-        public string Name { get; }
+        public string Name { get; init; }
         [JsonPropertyName("injurySummary")]
-        public string InjurySummary { get; }
+        public string InjurySummary { get; init; }
         [JsonPropertyName("patientName")]
-        public string PatientName { get; }
+        public string PatientName { get; init; }
         [JsonPropertyName("moreInfo")]
-        public string AdditionalInformation { get; }
+        public string AdditionalInformation { get; init; }
     }
 }

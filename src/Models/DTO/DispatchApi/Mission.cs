@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Text.Json;
 using StrEnum;
 using StrEnum.System.Text.Json;
@@ -16,12 +17,12 @@ public class Mission
         public class HPGScenarioData
         {
             /// <summary>
-            /// Splits the selected string on underscores, so "1_2.5" gives [1, 2.5]; null gives an
-            /// empty array, and a part that is not a number throws FormatException.
+            /// Splits the selected string on underscores, so "1_2.5" gives [1, 2.5] in any culture;
+            /// null gives an empty array, and a part that is not a number throws FormatException.
             /// </summary>
             [JsonIgnore]
             public double[] MissionType
-                => (SelectedMission?.Split('_').Select(double.Parse).ToArray()) ?? [];
+                => (SelectedMission?.Split('_').Select(part => double.Parse(part, CultureInfo.InvariantCulture)).ToArray()) ?? [];
 
             [JsonPropertyName("hpgMissionString")]
             public string MissionString { get; set; }
