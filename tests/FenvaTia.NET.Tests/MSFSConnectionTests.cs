@@ -72,14 +72,16 @@ public class MSFSConnectionTests
     {
         MSFSConnection msfs = ConnectMSFS();
         HPGMissionProposal other = new() { MissionType = new[] { 1.0 }, Location = new Location() };
-        Assert.Equal("HPG not connected", (await msfs.HPGConnection.HandleMissionProposal(other, null!)).Error);
+        HPGProposalResult? called = null;
+        HPGProposalResult result = await msfs.HPGConnection.HandleMissionProposal(other, r => called = r);
+        Assert.Equal("HPG not connected", result.Error);
+        Assert.Same(result, called);
         AddOnUpdate(msfs);
 
         Task<HPGProposalResult> amended = Propose(msfs, 0, 48.01, 11.0);
-        HPGProposalResult? busy = null;
-        HPGProposalResult result = await msfs.HPGConnection.HandleMissionProposal(other, r => busy = r);
+        result = await msfs.HPGConnection.HandleMissionProposal(other, r => called = r);
         Assert.Equal("HPG is busy", result.Error);
-        Assert.Same(result, busy);
+        Assert.Same(result, called);
 
         result = await amended;
         Assert.Equal(4.0, Sim["L:VAR_MISSION_NUMBER"]);
@@ -88,6 +90,8 @@ public class MSFSConnectionTests
         Assert.Equal("POSITION_AMENDED", result.Error);
 
         Assert.Equal("no location found", (await Propose(msfs, -1, 0, 0)).Error);
+        // A failed proposal doesn't keep the add-on busy.
+        Assert.Null((await Propose(msfs, 0, 48.0, 11.0)).Error);
     }
 
     [Fact]

@@ -118,15 +118,17 @@ namespace FenvaTia.NET.Models.Game
         {
             if (!IsHPGConnected)
             {
-                return new HPGProposalResult
+                var result = new HPGProposalResult
                 {
                     Error = "HPG not connected"
                 };
+                callback?.Invoke(result);
+                return result;
             }
 
-            // Only one proposal may be in flight at a time. A proposal that is stored but not
-            // completed blocks new ones until it completes. A timeout clears it.
-            if (CurrentProposal is not null && !CurrentProposal.Completed)
+            // Only one proposal may be in flight at a time. A proposal that is stored but neither
+            // completed nor failed blocks new ones until it ends. A timeout clears it.
+            if (CurrentProposal is not null && !CurrentProposal.Completed && !CurrentProposal.Error)
             {
                 Log.Warning("Discarding proposal {@proposal}, HPG is busy", proposal);
                 var result = new HPGProposalResult
@@ -146,8 +148,8 @@ namespace FenvaTia.NET.Models.Game
             // the propose command so that the add-on has taken in the new values before it starts
             // searching.
             SendMissionType(proposal.MissionType);
-            // The search radius is fixed at 1 here. The proposal's QueryRange is not passed on.
-            SendMissionLocation(proposal.Location.Latitude, proposal.Location.Longitude, 1);
+            // The proposal's QueryRange is passed on as the search radius.
+            SendMissionLocation(proposal.Location.Latitude, proposal.Location.Longitude, proposal.QueryRange);
             await Task.Delay(TimeSpan.FromSeconds(1));
             SendProposeCommand();
             // Started must be set only after the command has been sent. Until then
