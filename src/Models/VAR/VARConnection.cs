@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Threading;
@@ -46,7 +47,7 @@ namespace FenvaTia.NET.Models.VAR
         private SocketIOClient.SocketIO socketPilot;
         private SocketIOClient.SocketIO socketSFU;
         private VARToken socketToken = new VARToken();
-        private Queue<GameData> SimDataUpdateQueue = new Queue<GameData>();
+        private ConcurrentQueue<GameData> SimDataUpdateQueue = new ConcurrentQueue<GameData>();
         private Task SimDataUpdateTask;
         private CancellationTokenSource SimDataUpdateCancel;
 
@@ -94,6 +95,10 @@ namespace FenvaTia.NET.Models.VAR
                 { "isDatafeed", "true" },
             };
 
+            // Sockets of an earlier session are released before they are replaced.
+            socketPilot?.Dispose();
+            socketSFU?.Dispose();
+
             Log.Debug("Setting up socket for {url}/{endpoint}", DBG_ServerAddress, "pilot");
             socketPilot = new SocketIOClient.SocketIO($"{DBG_ServerAddress}/pilot", new SocketIOClient.SocketIOOptions()
             {
@@ -134,7 +139,7 @@ namespace FenvaTia.NET.Models.VAR
             {
                 Log.Debug("Connecting to sockets...");
                 // Both sockets connect in parallel; if either throws, the catch reports failure
-                // even though the other may already be connected, and Connected then reads true.
+                // and disconnects the other, which may already be connected.
                 Task[] socketTasks = new Task[]
                 {
                     socketSFU.ConnectAsync(),
@@ -150,6 +155,7 @@ namespace FenvaTia.NET.Models.VAR
             {
                 Log.Warning(ex, "Connection to VAR servers failed");
                 NotificationService.Notify("ERROR | VAR Connection", ex.Message ?? "", TimeSpan.FromSeconds(4));
+                await DisconnectAsync();
                 return false;
             }
         }
@@ -247,7 +253,8 @@ namespace FenvaTia.NET.Models.VAR
         /// </summary>
         public async Task DisconnectAsync()
         {
-            if (!Connected) return;
+            // Runs for any session that set up sockets, also when the server already dropped them.
+            if (socketPilot is null && socketSFU is null) return;
             Log.Information("Disconnecting from VAR servers");
 
             // Cancels the transmit loop before closing the sockets so it stops emitting on the
@@ -266,12 +273,12 @@ namespace FenvaTia.NET.Models.VAR
         }
 
         /// <summary>
-        /// Called for every sample the game reports, whether or not a transmit loop is running, so
-        /// the queue keeps growing while none drains it.
+        /// Called for every sample the game reports; a sample is queued only while a transmit loop
+        /// runs to drain it.
         /// </summary>
         internal void EnqueueDataUpdate(GameData data)
         {
-            SimDataUpdateQueue.Enqueue(data);
+            if (SimDataUpdateTask is { IsCompleted: false }) SimDataUpdateQueue.Enqueue(data);
         }
 
         /// <summary>

@@ -72,6 +72,12 @@ namespace FenvaTia.NET.Models.VAR
                 NotificationService.NotifyDebug("Network error", ex.Message, TimeSpan.FromSeconds(4));
                 return null;
             }
+            catch (JsonReaderException ex)
+            {
+                Log.Error(ex, "Token request failed: {error}", "Invalid response");
+                NotificationService.Notify("Failed to connect", "Unknown error", TimeSpan.FromSeconds(4));
+                return null;
+            }
         }
     }
 }
