@@ -70,7 +70,7 @@ public class SocketTests
         }, new JsonSerializerOptions());
         received = new();
         foreach (IEventHandler handler in handlers)
-            handler.Invoke(socket, new SocketIOResponse(new List<JsonElement>(), socket));
+            handler.Invoke(socket, new SocketIOResponse(Arguments("[]"), socket));
 
         Assert.Null(await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.Null(await error.Task.WaitAsync(TimeSpan.FromSeconds(5)));
