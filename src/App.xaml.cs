@@ -258,7 +258,7 @@ namespace FenvaTia.NET
             // The level comes from the "log-level" start-up parameter and is matched
             // case-sensitively. A missing or unrecognised value selects Debug, and "trace" maps to
             // Verbose. The sink accepts Verbose, so this minimum level is the only filter.
-            switch (args.TryGetValue("log-level", out string logLevel2) ? logLevel2 : string.Empty)
+            switch (args.TryGetValue("log-level", out string logLevel) ? logLevel : string.Empty)
             {
                 default:
                     finalConfig = baseConfig.MinimumLevel.Debug();

@@ -55,7 +55,7 @@ namespace FenvaTia.NET.Services
         /// Notifications sent before this call are dropped when the queue runs, because StartNotify
         /// returns at once without a view model.
         /// </summary>
-        public static void Initalize(MainWindowViewModel vm)
+        public static void Initialize(MainWindowViewModel vm)
         {
             viewModel = vm;
         }

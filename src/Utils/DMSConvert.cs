@@ -87,9 +87,9 @@ internal class DMSConvert
         if (double.TryParse(args[0], CultureInfo.InvariantCulture, out double lat) &&
             double.TryParse(args[1], CultureInfo.InvariantCulture, out double lng))
         {
-            (string lat_dms, string lng_dms) = ConvertToLongDMS(lat, lng);
+            (string dmsLatitude, string dmsLongitude) = ConvertToLongDMS(lat, lng);
 
-            Log.Information("DMS: {lat}, {lng}", lat_dms, lng_dms);
+            Log.Information("DMS: {lat}, {lng}", dmsLatitude, dmsLongitude);
         }
     }
 
@@ -112,9 +112,9 @@ internal class DMSConvert
         if (double.TryParse(args[0], CultureInfo.InvariantCulture, out double lat) &&
             double.TryParse(args[1], CultureInfo.InvariantCulture, out double lng))
         {
-            (string lat_dms, string lng_dms) = ConvertToShortDMS(lat, lng);
+            (string dmsLatitude, string dmsLongitude) = ConvertToShortDMS(lat, lng);
 
-            Log.Information("DMS: {lat}, {lng}", lat_dms, lng_dms);
+            Log.Information("DMS: {lat}, {lng}", dmsLatitude, dmsLongitude);
         }
     }
 }

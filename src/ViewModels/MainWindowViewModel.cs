@@ -172,7 +172,7 @@ namespace FenvaTia.NET.ViewModels
         public void WindowLoaded()
         {
             // Links the notification service to the view model
-            NotificationService.Initalize(this);
+            NotificationService.Initialize(this);
 
             // Displays a welcome notification
             NotificationService.Notify("Welcome!", "Welcome to VAR Client!", TimeSpan.FromSeconds(3));

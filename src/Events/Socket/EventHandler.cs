@@ -180,7 +180,7 @@ record EventHandler<TParam, TResult> : EventHandler<TParam>
       }
 
 
-      TResult resultTask = await handler(data!);
+      TResult result = await handler(data!);
 
       // The reply is sent only while the socket is still connected; otherwise the handler's result
       // is dropped.
@@ -197,10 +197,10 @@ record EventHandler<TParam, TResult> : EventHandler<TParam>
         socketEvent.Endpoint,
         socketEvent.EventName
         );
-      Log.Debug("Callback Payload: {@payload}", resultTask);
+      Log.Debug("Callback Payload: {@payload}", result);
 
       // Sends the handler's result to the server as the acknowledgement for this event.
-      await res.CallbackAsync(resultTask);
+      await res.CallbackAsync(result);
     };
 
     Debug = (o) =>

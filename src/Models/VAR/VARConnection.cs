@@ -199,10 +199,10 @@ namespace FenvaTia.NET.Models.VAR
             // FMS file and nothing is sent to the server.
             if (App.ConnectionService?.GameManager.ActiveGameConnection is MSFSConnection msfs)
             {
-                ErrorMessage? res_err = await msfs.HPGConnection.HandleMissionDispatch(mission);
-                if (res_err != null)
+                ErrorMessage? dispatchError = await msfs.HPGConnection.HandleMissionDispatch(mission);
+                if (dispatchError != null)
                 {
-                    socketPilot?.EmitAsync("error-message", res_err);
+                    socketPilot?.EmitAsync("error-message", dispatchError);
                 }
             }
             else if (App.ConnectionService?.GameManager.ActiveGameConnection is XPlaneConnection xp)
@@ -346,8 +346,8 @@ namespace FenvaTia.NET.Models.VAR
             DebugService.Write($"Handling event '{args[0]}'...");
             // Everything after the event name is joined back with single spaces, so a JSON payload
             // split into several arguments is rebuilt; at least one payload word is required.
-            string packet_data = args[1..].Aggregate((a, b) => a + " " + b);
-            func.Invoke(new SocketIOResponseEx(packet_data));
+            string packetData = args[1..].Aggregate((a, b) => a + " " + b);
+            func.Invoke(new SocketIOResponseEx(packetData));
             DebugService.Write($"Event handling complete");
         }
 

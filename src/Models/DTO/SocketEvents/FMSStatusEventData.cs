@@ -15,5 +15,5 @@ internal record struct FMSStatusEventData
     public string StationID { get; init; }
 
     [JsonPropertyName("isAcknowledged")]
-    public bool isAcknowledged { get; init; }
+    public bool IsAcknowledged { get; init; }
 }
