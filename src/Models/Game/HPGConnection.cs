@@ -76,7 +76,7 @@ namespace FenvaTia.NET.Models.Game
                     SIMCONNECT_PERIOD.VISUAL_FRAME,
                     SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT,
                     0, // Origin
-                    (uint)9,
+                    9,
                     0  // Limit
                 );
         }
@@ -96,7 +96,7 @@ namespace FenvaTia.NET.Models.Game
                     SIMCONNECT_PERIOD.NEVER,
                     SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT,
                     0, // Origin
-                    (uint)9,
+                    9,
                     0  // Limit
                 );
             }
@@ -186,7 +186,7 @@ namespace FenvaTia.NET.Models.Game
                     {
                         Latitude = proposal.Location.Latitude,
                         Longitude = proposal.Location.Longitude,
-                        Error = proposal.Relevant == true ? "POSITION_AMENDED" : null
+                        Error = proposal.Relevant ? "POSITION_AMENDED" : null
                     };
                     callback?.Invoke(result);
                     return result;
