@@ -107,10 +107,9 @@ record EventHandler<TParam> : EventHandler
 
       if (serializer is not null)
       {
-        TParam[]? parsedPayload;
         // With custom options the whole response text is parsed as a JSON array, e.g.
         // [{"missionId":3}] yields one element. An empty array gives no payload.
-        parsedPayload = JsonSerializer.Deserialize<TParam[]>(res.ToString(), serializer);
+        TParam[]? parsedPayload = JsonSerializer.Deserialize<TParam[]>(res.ToString(), serializer);
         data = parsedPayload is null or [] ? default : parsedPayload[0];
       }
       else
@@ -161,8 +160,7 @@ record EventHandler<TParam, TResult> : EventHandler<TParam>
 
       if (serializer is not null)
       {
-        TParam[]? parsedPayload;
-        parsedPayload = JsonSerializer.Deserialize<TParam[]>(res.ToString(), serializer);
+        TParam[]? parsedPayload = JsonSerializer.Deserialize<TParam[]>(res.ToString(), serializer);
         data = parsedPayload is null or [] ? default : parsedPayload[0];
       }
       else
@@ -207,8 +205,7 @@ record EventHandler<TParam, TResult> : EventHandler<TParam>
     {
 
       // Returns the handler's result as is, without awaiting it.
-      object? task = handler((TParam)o);
-      return task;
+      return handler((TParam)o);
     };
   }
 }

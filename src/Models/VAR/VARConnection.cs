@@ -56,7 +56,6 @@ namespace FenvaTia.NET.Models.VAR
             Log.Verbose("Initializing new instance of type {type}", "VARConnection");
             DBG_Instance = this;
             SimDataUpdateCancel = new CancellationTokenSource();
-            HttpClient client = new HttpClient();
             SetupPilotEvents();
         }
 
@@ -205,7 +204,7 @@ namespace FenvaTia.NET.Models.VAR
                     socketPilot?.EmitAsync("error-message", dispatchError);
                 }
             }
-            else if (App.ConnectionService?.GameManager.ActiveGameConnection is XPlaneConnection xp)
+            else if (App.ConnectionService?.GameManager.ActiveGameConnection is XPlaneConnection)
             {
                 XPlaneConnection.BuildFMSFile(mission);
             }
