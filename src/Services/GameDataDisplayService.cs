@@ -26,7 +26,7 @@ namespace FenvaTia.NET.Services
         public static void Register(Action<string, GameData> displayFunction)
         {
             // Log
-            Log.Debug($"Registering new display function for display of game data");
+            Log.Debug("Registering new display function for display of game data");
 
             // Register.
             DisplayFunction = displayFunction;
@@ -38,7 +38,7 @@ namespace FenvaTia.NET.Services
         public static void Unregister()
         {
             // Log
-            Log.Debug($"Unregistering function for display of game data");
+            Log.Debug("Unregistering function for display of game data");
 
             // Unregister.
             DisplayFunction = null;

@@ -35,34 +35,34 @@ namespace FenvaTia.NET.ViewModels
             Log.Information("Saving settings");
 
             // Check for locked account email.
-            if (_accountEmail != string.Empty && FenvaTia.NET.Config.LockedEntries.Contains(nameof(FenvaTia.NET.Config.AccountEmail)))
+            if (_accountEmail != string.Empty && Config.LockedEntries.Contains(nameof(Config.AccountEmail)))
                 // Locked entry found.
                 return;
 
             // Check for locked account password.
-            if (_accountPassword != string.Empty && FenvaTia.NET.Config.LockedEntries.Contains(nameof(FenvaTia.NET.Config.AccountPassword)))
+            if (_accountPassword != string.Empty && Config.LockedEntries.Contains(nameof(Config.AccountPassword)))
                 // Locked entry found.
                 return;
 
             // Save account email.
-            FenvaTia.NET.Config.AccountEmail = AccountEmail;
+            Config.AccountEmail = AccountEmail;
             // Clearing the pending value makes the getter fall back to the value just stored in
             // Config, so the field shows the saved email.
             AccountEmail = string.Empty;
 
             // Save account password.
-            FenvaTia.NET.Config.AccountPassword = AccountPassword;
+            Config.AccountPassword = AccountPassword;
             // Same fallback as for the email: once cleared, the getter reads the saved password
             // from Config.
             AccountPassword = string.Empty;
 
             // Save and reset the config.
-            FenvaTia.NET.Config.Save();
+            Config.Save();
             // Set after the setters above, because each of them marks the settings dirty again.
             Dirty = false;
 
             // Log
-            Log.Verbose($"Settings saved");
+            Log.Verbose("Settings saved");
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace FenvaTia.NET.ViewModels
         private void DiscardChanges()
         {
             // Log
-            Log.Debug($"Discarding setting changes");
+            Log.Debug("Discarding setting changes");
 
             // Discard changes.
             AccountEmail = string.Empty;
@@ -99,7 +99,7 @@ namespace FenvaTia.NET.ViewModels
                 VoiceHotkey = string.Empty;
                 // The handler detaches itself, so only the first key pressed after the command is
                 // captured as the new push-to-talk key.
-                System.Windows.Input.Keyboard.RemoveKeyDownHandler(System.Windows.Application.Current.MainWindow, VoiceHotkeyHandler);
+                System.Windows.Input.Keyboard.RemoveKeyDownHandler(Application.Current.MainWindow, VoiceHotkeyHandler);
             };
 
             // Show info.
@@ -109,7 +109,7 @@ namespace FenvaTia.NET.ViewModels
             Log.Information("Waiting for new PTT key to be pressed");
             // The handler is attached to the main window, so the key is only captured while that
             // window has keyboard focus.
-            System.Windows.Input.Keyboard.AddKeyDownHandler(System.Windows.Application.Current.MainWindow, VoiceHotkeyHandler);
+            System.Windows.Input.Keyboard.AddKeyDownHandler(Application.Current.MainWindow, VoiceHotkeyHandler);
         }
 
         /// <summary>

@@ -281,7 +281,7 @@ namespace FenvaTia.NET.Models.Game
                 // 0.0015 degrees of latitude is about 167 m.
                 CurrentProposal.Relevant = Math.Abs(CurrentProposal.Location.Latitude - LastReceivedData.accidentLat) > 0.0015
                                         || Math.Abs(CurrentProposal.Location.Longitude - LastReceivedData.accidentLng) > 0.0015;
-                CurrentProposal.Location = new FenvaTia.NET.Models.DTO.Location { Latitude = LastReceivedData.accidentLat, Longitude = LastReceivedData.accidentLng };
+                CurrentProposal.Location = new Location { Latitude = LastReceivedData.accidentLat, Longitude = LastReceivedData.accidentLng };
                 CurrentProposal.Completed = true;
             }
             else if (LastReceivedData.varProposeCommand == -1)
@@ -654,7 +654,7 @@ namespace FenvaTia.NET.Models.Game
             }
 
             DBG_Instance.SendProposeCommand();
-            DebugService.Write($"VAR_PROPOSE_COMMAND: {1}");
+            DebugService.Write("VAR_PROPOSE_COMMAND: 1");
         }
 
         internal static void DBG_Mission_Get_Accident_Location(string name, bool help, string[] args)
@@ -702,7 +702,7 @@ namespace FenvaTia.NET.Models.Game
 
             // This writes the dispatch without any proposal check, unlike HandleMissionDispatch.
             DBG_Instance.SendDispatch();
-            DebugService.Write($"VAR_SEND_DISPATCH: {1}");
+            DebugService.Write("VAR_SEND_DISPATCH: 1");
         }
 
         /// <summary>

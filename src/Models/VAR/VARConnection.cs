@@ -332,7 +332,7 @@ namespace FenvaTia.NET.Models.VAR
 
             if (DBG_Instance == null)
             {
-                DebugService.Write($"VARConnection not initialized!");
+                DebugService.Write("VARConnection not initialized!");
                 return;
             }
 
@@ -347,7 +347,7 @@ namespace FenvaTia.NET.Models.VAR
             // split into several arguments is rebuilt; at least one payload word is required.
             string packetData = args[1..].Aggregate((a, b) => a + " " + b);
             func.Invoke(new SocketIOResponseEx(packetData));
-            DebugService.Write($"Event handling complete");
+            DebugService.Write("Event handling complete");
         }
 
         /// <summary>
